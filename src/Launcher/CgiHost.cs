@@ -50,7 +50,8 @@ internal class CgiHost : MarshalByRefObject {
 			return;
 		}
 		else {//b.Length==1
-			filename = pCommandLine[0];
+			// A full path, so that the script is still found once the directory has changed.
+			filename = Path.GetFullPath(pCommandLine[0]);
 			args = null;
 			//Produireスクリプト旧仕様に対応
 			Environment.CurrentDirectory = Path.GetDirectoryName(filename);

@@ -26,8 +26,9 @@ namespace Produire
 			if (!IsSentHeader) {
 				SendHeader();
 			}
-			// The raw stream is written directly, bypassing the shared writer, so text still
-			// buffered in the writer would come after these bytes.
+			// The raw stream is written directly, so text still buffered in the shared writer goes
+			// out first.
+			Launcher.CgiHost.Output.Flush();
 			Stream CGIStdout = Console.OpenStandardOutput();
 			CGIStdout.Write(data, 0, data.Length);
 			CGIStdout.Close();
@@ -43,12 +44,12 @@ namespace Produire
 		[自分("として"), 動詞("リダイレクトする")]
 		public override void リダイレクトする([へAttribute]string アドレス)
 		{
-			// This does nothing once the headers have been sent. It also bypasses the cookie and
-			// custom headers collected so far.
+			// This does nothing once the headers have been sent. The cookies and custom headers
+			// collected so far follow the Location line.
 			if (!IsSentHeader)
 			{
-				Console.Write(StringTable.RedirectHeader() + アドレス + StringTable.HeaderEnd());
-				IsSentHeader = true;
+				Console.Write(StringTable.RedirectHeader() + アドレス + StringTable.LineBreak());
+				SendHeader();
 			}
 		}
 		[自分("として"), 動詞("設定")]

@@ -24,6 +24,13 @@ namespace Produire
 			// the reader thread has finished or been abandoned.
 			postBody = Launcher.CgiHost.RequestBody;
 			SetCookies ();
+			// The server hands the request's headers over as prefixed environment variables, '-' as '_'.
+			foreach (System.Collections.DictionaryEntry variable in Environment.GetEnvironmentVariables())
+			{
+				string name = (string)variable.Key;
+				if (name.StartsWith(StringTable.HeaderVariablePrefix(), StringComparison.Ordinal))
+					ReqHeaderValues[name.Substring(StringTable.HeaderVariablePrefix().Length).Replace('_', '-')] = (string)variable.Value;
+			}
 		}
 		
 		[自分("から"), 補語("クエリ引数を"), 動詞(new string[] { "取得", "得る" })]
@@ -39,9 +46,8 @@ namespace Produire
 				foreach (string key in nvs.AllKeys)
 				if (key.Equals(名前, StringComparison.CurrentCultureIgnoreCase))
 				{
-					// ParseQueryString has already decoded the value once, so decoding it a second
-					// time turns a literal %XX or + in the value into other characters.
-					return HttpUtility.UrlDecode(nvs[key]);
+					// ParseQueryString has already decoded the value.
+					return nvs[key];
 				}
 			}
 			return null;
@@ -55,7 +61,7 @@ namespace Produire
 			//取り出し
 			foreach (string key in postValues.AllKeys)
 			if (key.Equals(名前, StringComparison.CurrentCultureIgnoreCase))
-			return HttpUtility.UrlDecode(postValues[key]);
+			return postValues[key];
 
 			return null;
 		}
