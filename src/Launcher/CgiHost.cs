@@ -17,7 +17,7 @@ internal class CgiHost : MarshalByRefObject {
 	[STAThread]
 	private static void Main(string[] pCommandLine) {
 		Stream oStandardOutput = Console.OpenStandardOutput();
-		SetOutput(oStandardOutput, Encoding.UTF8);
+		SetOutput(oStandardOutput, new UTF8Encoding(false));
 	
 		// The session file sits beside the executable, not in the current directory, which may be
 		// changed below for a single-argument call.
@@ -62,19 +62,11 @@ internal class CgiHost : MarshalByRefObject {
 		// A missing variable converts to 0, so no reader thread is started. A value that is not a
 		// number throws here, before any output.
 		remainingLength=Convert.ToInt32(Environment.GetEnvironmentVariable(StringTable.ContentLengthVariable()));
-		int max = remainingLength;
 		if(remainingLength > 0) {
 			InputThread.Start();
-			// Every 100 ms the loop checks whether the reader has made progress. If the count has
-			// not dropped since the last check, the wait ends even though the body may be
-			// incomplete.
-			while(remainingLength > 0) {
-				Thread.Sleep(100);
-				if(remainingLength >= max) {//入力途絶えてたら。タイムアウト代わり
-					break;
-				}
-				max = remainingLength;
-			}
+			// The wait lasts until the reader has the whole body or the input has ended, however
+			// slowly the body arrives.
+			InputThread.Join();
 		}
 		if(file == null) {
 			file = ProduireFile.Load(filename);
@@ -182,25 +174,28 @@ internal class CgiHost : MarshalByRefObject {
 
 //## 標準入力を読み込む
 	static void 標準入力読み () {
-		// At most 2048 characters are read. Anything beyond that is left unread and is not part of
+		// At most 2048 bytes are read. Anything beyond that is left unread and is not part of
 		// RequestBody.
 		if(remainingLength > 2048)remainingLength=2048;
-		StringBuilder 入力 = new StringBuilder();
+		MemoryStream 入力 = new MemoryStream();
+		Stream 標準入力 = Console.OpenStandardInput();
 		while(remainingLength > 0) {
-			// Characters are decoded by Console's input encoding, so the count is in characters,
-			// not bytes, even though CONTENT_LENGTH counts bytes.
-			int ch = Console.Read();
+			// Bytes are counted, as CONTENT_LENGTH counts them, and decoded by Console's input
+			// encoding once all have been read.
+			int ch = 標準入力.ReadByte();
 			if(ch < 0)break;
-			入力.Append(Convert.ToChar(ch));
+			入力.WriteByte((byte)ch);
 			remainingLength--;
 		}
-		RequestBody = 入力.ToString();
+		RequestBody = Console.InputEncoding.GetString(入力.ToArray());
 	}
 
 
 	internal static void SetOutput(Stream pOutputStream, Encoding pEncoding) {
 		// Replacing the writer does not flush the old one, so text still buffered in it is lost.
-		if (Output == null || Output.Encoding != pEncoding) {
+		// The code page is compared, so a UTF-8 script keeps the first writer, which writes no
+		// byte-order mark.
+		if (Output == null || Output.Encoding.CodePage != pEncoding.CodePage) {
 			Output = new StreamWriter(pOutputStream, pEncoding);
 		}
 	}

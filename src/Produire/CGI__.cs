@@ -21,7 +21,7 @@ namespace Produire
 		public CGI要求 ()
 		{
 			// The body is copied once, at construction, so the request must be created only after
-			// the reader thread has finished or been abandoned.
+			// the reader thread has finished.
 			postBody = Launcher.CgiHost.RequestBody;
 			SetCookies ();
 			// The server hands the request's headers over as prefixed environment variables, '-' as '_'.
@@ -55,9 +55,10 @@ namespace Produire
 		[自分("から"), 補語("フィールド値を"), 動詞(new string[] { "取得", "得る" })]
 		public override string フィールド値を得る([というAttribute]string 名前)
 		{
-			// The body is parsed on first use and the result is reused by later calls.
+			// The body is parsed on first use and the result is reused by later calls. A request
+			// with no body, such as a GET, has no fields.
 			if (postValues == null)
-				postValues = HttpUtility.ParseQueryString(postBody);
+				postValues = HttpUtility.ParseQueryString(postBody ?? string.Empty);
 			//取り出し
 			foreach (string key in postValues.AllKeys)
 			if (key.Equals(名前, StringComparison.CurrentCultureIgnoreCase))

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Threading;
 using Texts;
 using Xunit;
 
@@ -15,8 +16,9 @@ namespace CgiHost.Tests
 	{
 		static readonly string Folder = Path.GetDirectoryName(typeof(CgiHostTests).Assembly.Location);
 
-		/// <summary>Runs CgiHost.dll on the script as a web server does and returns its standard output.</summary>
-		static string Run(string script, Dictionary<string, string> environment = null, string body = null, bool bareName = false, params string[] arguments)
+		/// <summary>Runs CgiHost.dll on the script as a web server does and returns its standard output.
+		/// A late body part follows the body a second later, as from a slow client.</summary>
+		static string Run(string script, Dictionary<string, string> environment = null, string body = null, bool bareName = false, string lateBody = "", params string[] arguments)
 		{
 			string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".rdr");
 			File.WriteAllText(path, script);
@@ -32,15 +34,18 @@ namespace CgiHost.Tests
 			foreach (KeyValuePair<string, string> pair in environment ?? new Dictionary<string, string>())
 				info.Environment[pair.Key] = pair.Value;
 			if (body != null)
-				info.Environment[StringTable.ContentLengthVariable()] = Encoding.UTF8.GetByteCount(body).ToString();
+				info.Environment[StringTable.ContentLengthVariable()] = Encoding.UTF8.GetByteCount(body + lateBody).ToString();
 			using (Process process = Process.Start(info)) {
 				process.StandardInput.Write(body ?? "");
+				process.StandardInput.Flush();
+				if (lateBody.Length > 0)
+					Thread.Sleep(1000);
+				process.StandardInput.Write(lateBody);
 				process.StandardInput.Close();
 				string output = process.StandardOutput.ReadToEnd();
 				process.WaitForExit();
 				File.Delete(path);
-				// The UTF-8 writer puts a byte-order mark ahead of the body.
-				return output.Replace("\uFEFF", "");
+				return output;
 			}
 		}
 
@@ -86,8 +91,10 @@ namespace CgiHost.Tests
 		[Fact]
 		public void ReadsFormFieldsFromStandardInput()
 		{
-			string output = Run($"{Request}.フィールド値を得る(「MESSAGE」)を表示\n", body: "message=Ta%2Bro&x=1");
-			Assert.Equal("Ta+ro" + Environment.NewLine, Body(output));
+			string script = $"{Request}.フィールド値を得る(「MESSAGE」)を表示\n";
+			Assert.Equal("Ta+ro" + Environment.NewLine, Body(Run(script, body: "message=Ta%2Bro&x=1")));
+			Assert.Equal("Ta+ro" + Environment.NewLine, Body(Run(script, body: "message=Ta", lateBody: "%2Bro&x=1")));
+			Assert.Equal(Environment.NewLine, Body(Run(script)));
 		}
 
 		[Fact]
