@@ -6,7 +6,6 @@ using Produire;
 using Produire.TypeModel;
 using Produire.WebServer;
 using Texts;
-using Tは=System.Object;
 
 namespace Launcher {
 internal class CgiHost : MarshalByRefObject {

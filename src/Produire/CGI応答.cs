@@ -9,7 +9,6 @@ using Produire.Network;
 using Produire.TypeModel;
 using Produire.WebServer;
 using Texts;
-using Tは=System.Object;
 
 namespace Produire
 {
@@ -78,7 +77,7 @@ namespace Produire
 		public void セッション項目へ設定([というAttribute]string クッキー名
 				, [をAttribute]string 値)
 		{
-			((Dictionary<string, Tは>)session.Data)[クッキー名] = 値;
+			((Dictionary<string, object>)session.Data)[クッキー名] = 値;
 		}
 		[自分("として"), 手順名(new string[] { "ヘッダへ", "設定" })]
 		public override void ヘッダへ設定([というAttribute]string ヘッダ名, [をAttribute]string 値)

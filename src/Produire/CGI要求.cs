@@ -8,7 +8,6 @@ using Produire.Network;
 using Produire.TypeModel;
 using Produire.WebServer;
 using Texts;
-using Tは=System.Object;
 
 namespace Produire
 {
