@@ -48,7 +48,7 @@ internal class CgiHost : MarshalByRefObject {
 		else if (pCommandLine.Length == 0) {
 			return;
 		}
-		else {//b.Length==1
+		else {//pCommandLine.Length==1
 			// A full path, so that the script is still found once the directory has changed.
 			filename = Path.GetFullPath(pCommandLine[0]);
 			args = null;

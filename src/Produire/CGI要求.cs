@@ -144,9 +144,9 @@ namespace Produire
 		void SetCookies()
 		{
 			// Cookies are taken from the raw cookie environment variable.
-			string phpCookie = クッキー文字列;
-			if (! string.IsNullOrEmpty(phpCookie)){
-				string[] cs = phpCookie.Split(new string[]{StringTable.CookieSeparator()}, StringSplitOptions.RemoveEmptyEntries);
+			string cookieString = クッキー文字列;
+			if (! string.IsNullOrEmpty(cookieString)){
+				string[] cs = cookieString.Split(new string[]{StringTable.CookieSeparator()}, StringSplitOptions.RemoveEmptyEntries);
 				// Names and values are decoded with the output encoding as it is when the request
 				// is built, which is UTF-8 during Run.
 				Encoding enc = Launcher.CgiHost.Output.Encoding;
