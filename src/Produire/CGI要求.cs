@@ -120,7 +120,7 @@ namespace Produire
 			get {
 				List<string> list = new List<string>();
 				foreach (string key in cookies.Keys)
-					list.Add (key.ToString());
+					list.Add (key);
 				return list.ToArray();
 			}
 		}
